@@ -804,6 +804,13 @@ public sealed partial class WinHost : IHost
         void GetSelectedItems(out nint e);
     }
 
+    /// <summary>The shell's FileOpenDialog coclass: creating one makes the dialog that Pick casts to IFileOpenDialog.</summary>
+    [ComImport]
+    [Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7")]
+    private class FileOpenDialogRCW
+    {
+    }
+
     /// <summary>
     /// Methods with no parameters only hold their vtable slots so that GetDisplayName lands in the
     /// right place. They must not be called as declared.
