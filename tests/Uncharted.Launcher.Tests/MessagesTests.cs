@@ -20,8 +20,8 @@ public class MessagesTests
         public void Close() => Calls.Add("close");
         public void Activate() => Calls.Add("activate");
         public void Attention(string title, string text) => Calls.Add($"attention {title}: {text}");
-        public string PickFile(string title, string filterName, string pattern) { Calls.Add($"file {title} {filterName} {pattern}"); return Chosen!; }
-        public string PickFolder(string title) { Calls.Add($"folder {title}"); return Chosen!; }
+        public string? PickFile(string title, string filterName, string pattern) { Calls.Add($"file {title} {filterName} {pattern}"); return Chosen; }
+        public string? PickFolder(string title) { Calls.Add($"folder {title}"); return Chosen; }
         public bool CustomChrome => true;
         public string Origin => "https://test/";
     }
