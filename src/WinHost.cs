@@ -573,10 +573,10 @@ public sealed partial class WinHost : IHost
     /// <summary>Posted continuations run on the UI thread.</summary>
     private sealed class Ctx : SynchronizationContext
     {
-        private WinHost kb;
-        public Ctx(WinHost host) => kb = host;
-        public override void Post(SendOrPostCallback d, object? state) => kb.Invoke(() => d(state));
-        public override void Send(SendOrPostCallback d, object? state) => kb.Invoke(() => d(state));
+        private WinHost host;
+        public Ctx(WinHost host) => this.host = host;
+        public override void Post(SendOrPostCallback d, object? state) => host.Invoke(() => d(state));
+        public override void Send(SendOrPostCallback d, object? state) => host.Invoke(() => d(state));
         /// <summary>
         /// Every copy is this same instance, since all posted work ends in the one queue.
         /// </summary>
