@@ -98,7 +98,7 @@ public sealed partial class WinHost : IHost
     {
         // This must come before the window is created for per-monitor scaling and WM_DPICHANGED to
         // apply to it.
-        SetProcessDpiAwarenessContext((nint)(-4));            // per-monitor v2
+        SetProcessDpiAwarenessContext(-4);                    // per-monitor v2
         nint module = GetModuleHandle(null);
         // The delegate is kept in a field because the window class holds only a native pointer to
         // it. Without the field, the garbage collector could free it while Windows still calls it.
@@ -269,7 +269,7 @@ public sealed partial class WinHost : IHost
         // instead.
         try { json = e.TryGetWebMessageAsString(); }
         catch { json = e.WebMessageAsJson; }
-        var files = new System.Collections.Generic.List<string>();
+        var files = new List<string>();
         try
         {
             // Files arrive as CoreWebView2File objects alongside the message (a file is an object the page cannot forge).
@@ -338,7 +338,7 @@ public sealed partial class WinHost : IHost
     /// </summary>
     public void Invoke(Action a) { queue.Enqueue(a); PostMessage(hwnd, WM_RUN, 0, 0); }
 
-    private static readonly nint PlaceTimer = (nint)0x55C1;
+    private static readonly nint PlaceTimer = 0x55C1;
     /// <summary>
     /// This lies in the WM_APP range, so it cannot clash with a system message.
     /// </summary>
@@ -408,8 +408,8 @@ public sealed partial class WinHost : IHost
         {
             // Capture (UNCHARTED_SHOT): a layered window, all but transparent, click-through, kept off the taskbar and shown
             // without being activated.
-            SetWindowLongPtr(hwnd, -20 /* GWL_EXSTYLE */, new nint(GetWindowLongPtr(hwnd, -20).ToInt64()
-                | 0x80000 /* WS_EX_LAYERED */ | 0x20 /* WS_EX_TRANSPARENT */ | 0x80 /* WS_EX_TOOLWINDOW */));
+            SetWindowLongPtr(hwnd, -20 /* GWL_EXSTYLE */, GetWindowLongPtr(hwnd, -20)
+                | 0x80000 /* WS_EX_LAYERED */ | 0x20 /* WS_EX_TRANSPARENT */ | 0x80 /* WS_EX_TOOLWINDOW */);
             // An alpha of 1 out of 255 is about 0.4% opacity.
             SetLayeredWindowAttributes(hwnd, 0, 1, 2 /* LWA_ALPHA */);
             ShowWindow(hwnd, 4 /* SW_SHOWNOACTIVATE */);
@@ -500,7 +500,7 @@ public sealed partial class WinHost : IHost
                 break;
             case 0x0219:                                // WM_DEVICECHANGE: a device was plugged or unplugged
             {
-                long ev = wp.ToInt64();
+                long ev = wp;
                 if (ev == 0x8000 /* DBT_DEVICEARRIVAL */ || ev == 0x8004 /* DBT_DEVICEREMOVECOMPLETE */)
                 {
                     Log.Write("devices: " + (ev == 0x8000 ? "arrived" : "removed"));
