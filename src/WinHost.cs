@@ -775,7 +775,7 @@ public sealed partial class WinHost : IHost
         /// <summary>
         /// PreserveSig returns the HRESULT of a cancelled dialog instead of throwing it.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+        [PreserveSig]
         int Show(nint parent);
         void SetFileTypes(uint n, [MarshalAs(UnmanagedType.LPArray)] COMDLG_FILTERSPEC[] specs);
         void SetFileTypeIndex(uint i);
