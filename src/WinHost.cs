@@ -585,91 +585,91 @@ public sealed partial class WinHost : IHost
 
     // --- Win32 --------------------------------------------------------------------
 
-    [DllImport("user32", EntryPoint = "EnumWindows")]
+    [DllImport("user32")]
     private static extern bool EnumWindows(EnumProc f, nint l);
-    [DllImport("user32", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern int GetClassName(nint h, System.Text.StringBuilder s, int n);
-    [DllImport("user32", EntryPoint = "GetWindowThreadProcessId")]
+    [DllImport("user32")]
     private static extern uint GetWindowThreadProcessId(nint h, out uint pid);
-    [DllImport("user32", EntryPoint = "EnumDisplayMonitors")]
+    [DllImport("user32")]
     private static extern bool EnumDisplayMonitors(nint hdc, nint clip, MonitorEnumProc proc, nint data);
-    [DllImport("shcore", EntryPoint = "GetDpiForMonitor")]
+    [DllImport("shcore")]
     private static extern int GetDpiForMonitor(nint hm, int type, out uint dx, out uint dy);
-    [DllImport("user32", EntryPoint = "GetDpiForWindow")]
+    [DllImport("user32")]
     private static extern uint GetDpiForWindow(nint h);
-    [DllImport("user32", EntryPoint = "GetWindowRect")]
+    [DllImport("user32")]
     private static extern bool GetWindowRect(nint h, out RECT r);
-    [DllImport("user32", EntryPoint = "SetTimer")]
+    [DllImport("user32")]
     private static extern nint SetTimer(nint h, nint id, uint ms, nint fn);
-    [DllImport("user32", EntryPoint = "KillTimer")]
+    [DllImport("user32")]
     private static extern bool KillTimer(nint h, nint id);
-    [DllImport("user32", EntryPoint = "RegisterDeviceNotification", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern nint RegisterDeviceNotification(nint h, ref DEV_BROADCAST_DEVICEINTERFACE f, uint flags);
-    [DllImport("user32", EntryPoint = "FlashWindowEx")]
+    [DllImport("user32")]
     private static extern bool FlashWindowEx(ref FLASHWINFO f);
-    [DllImport("user32", EntryPoint = "GetForegroundWindow")]
+    [DllImport("user32")]
     private static extern nint GetForegroundWindow();
-    [DllImport("user32", EntryPoint = "RegisterClassEx", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern ushort RegisterClassEx(ref WNDCLASSEX c);
-    [DllImport("user32", EntryPoint = "CreateWindowEx", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern nint CreateWindowEx(uint ex, string cls, string name, uint style, int x, int y, int w, int h, nint parent, nint menu, nint inst, nint p);
-    [DllImport("user32", EntryPoint = "DefWindowProc", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern nint DefWindowProc(nint h, uint m, nint w, nint l);
-    [DllImport("user32", EntryPoint = "GetMessage", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern int GetMessage(out MSG m, nint h, uint a, uint b);
-    [DllImport("user32", EntryPoint = "TranslateMessage")]
+    [DllImport("user32")]
     private static extern bool TranslateMessage(ref MSG m);
-    [DllImport("user32", EntryPoint = "DispatchMessage", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern nint DispatchMessage(ref MSG m);
-    [DllImport("user32", EntryPoint = "PostMessage", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern bool PostMessage(nint h, uint m, nint w, nint l);
-    [DllImport("user32", EntryPoint = "PostQuitMessage")]
+    [DllImport("user32")]
     private static extern void PostQuitMessage(int c);
-    [DllImport("user32", EntryPoint = "ShowWindow")]
+    [DllImport("user32")]
     private static extern bool ShowWindow(nint h, int c);
-    [DllImport("user32", EntryPoint = "UpdateWindow")]
+    [DllImport("user32")]
     private static extern bool UpdateWindow(nint h);
-    [DllImport("user32", EntryPoint = "IsZoomed")]
+    [DllImport("user32")]
     private static extern bool IsZoomed(nint h);
-    [DllImport("user32", EntryPoint = "IsIconic")]
+    [DllImport("user32")]
     private static extern bool IsIconic(nint h);
-    [DllImport("user32", EntryPoint = "SetForegroundWindow")]
+    [DllImport("user32")]
     private static extern bool SetForegroundWindow(nint h);
-    [DllImport("user32", EntryPoint = "GetClientRect")]
+    [DllImport("user32")]
     private static extern bool GetClientRect(nint h, out RECT r);
-    [DllImport("user32", EntryPoint = "SetWindowPos")]
+    [DllImport("user32")]
     private static extern bool SetWindowPos(nint h, nint after, int x, int y, int w, int hh, uint f);
-    [DllImport("user32", EntryPoint = "LoadCursor", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern nint LoadCursor(nint i, int id);
-    [DllImport("user32", EntryPoint = "LoadIcon", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern nint LoadIcon(nint i, nint id);
-    [DllImport("user32", EntryPoint = "GetDpiForSystem")]
+    [DllImport("user32")]
     private static extern uint GetDpiForSystem();
-    [DllImport("user32", EntryPoint = "GetSystemMetrics")]
+    [DllImport("user32")]
     private static extern int GetSystemMetrics(int index);
     [DllImport("user32", EntryPoint = "GetWindowLongPtrW")]
     private static extern nint GetWindowLongPtr(nint h, int i);
     [DllImport("user32", EntryPoint = "SetWindowLongPtrW")]
     private static extern nint SetWindowLongPtr(nint h, int i, nint v);
-    [DllImport("user32", EntryPoint = "SetLayeredWindowAttributes")]
+    [DllImport("user32")]
     private static extern bool SetLayeredWindowAttributes(nint h, uint key, byte alpha, uint flags);
-    [DllImport("user32", EntryPoint = "SetProcessDpiAwarenessContext")]
+    [DllImport("user32")]
     private static extern bool SetProcessDpiAwarenessContext(nint v);
-    [DllImport("user32", EntryPoint = "SystemParametersInfo")]
+    [DllImport("user32")]
     private static extern bool SystemParametersInfo(uint a, uint b, ref RECT r, uint c);
-    [DllImport("user32", EntryPoint = "MonitorFromWindow")]
+    [DllImport("user32")]
     private static extern nint MonitorFromWindow(nint h, uint f);
-    [DllImport("user32", EntryPoint = "GetMonitorInfo")]
+    [DllImport("user32")]
     private static extern bool GetMonitorInfo(nint m, ref MONITORINFO i);
-    [DllImport("user32", EntryPoint = "MessageBox", CharSet = CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern int MessageBox(nint h, string t, string c, uint f);
-    [DllImport("gdi32", EntryPoint = "CreateSolidBrush")]
+    [DllImport("gdi32")]
     private static extern nint CreateSolidBrush(uint c);
-    [DllImport("kernel32", EntryPoint = "GetModuleHandle", CharSet = CharSet.Unicode)]
+    [DllImport("kernel32", CharSet = CharSet.Unicode)]
     private static extern nint GetModuleHandle(string? n);
-    [DllImport("dwmapi", EntryPoint = "DwmExtendFrameIntoClientArea")]
+    [DllImport("dwmapi")]
     private static extern int DwmExtendFrameIntoClientArea(nint h, ref MARGINS m);
-    [DllImport("dwmapi", EntryPoint = "DwmSetWindowAttribute")]
+    [DllImport("dwmapi")]
     private static extern int DwmSetWindowAttribute(nint h, int a, ref int v, int s);
 
     private delegate nint WndProc(nint h, uint m, nint w, nint l);
