@@ -306,7 +306,7 @@ public sealed partial class WinHost : IHost
             {
                 int at = raw.LastIndexOf('@');
                 var file = at > 2 && int.TryParse(raw[(at + 1)..], out _) ? raw[..at] : raw;
-                int ms = at > 2 && int.TryParse(raw[(at + 1)..], out int s2) ? s2 : def;
+                int ms = at > 2 && int.TryParse(raw[(at + 1)..], out int parsed) ? parsed : def;
                 // Each time is counted from t0, not from the previous capture. With
                 // "a.png@1000;b.png@3000", a is taken at 1 s and b at 3 s. A time already passed
                 // is captured at once.
